@@ -367,7 +367,7 @@ namespace DalroLix
             {
                 return 2;
             }
-            if (!Step("plugin", null).Ok)
+            if (!Work.Step("plugin", Work.FindClaude()).Ok)
             {
                 return 4;
             }
@@ -562,7 +562,7 @@ namespace DalroLix
             Mark(0, "✔", green);
             Mark(1, "…", blue);
             Note("Adding DalroLix to Claude.");
-            step = Work.Step("plugin", null);
+            step = Work.Step("plugin", Work.FindClaude());
             if (!step.Ok)
             {
                 Mark(1, "✖", red);
