@@ -30,8 +30,9 @@ def redeem(code):
     if reply.status_code == 403:
         return None, reply.json().get("error", "The code was refused.")
     reply.raise_for_status()
-    save(reply.json())
-    return reply.json(), None
+    credential = reply.json()
+    save(credential)
+    return credential, None
 
 
 def whoami():
