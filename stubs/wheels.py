@@ -14,8 +14,9 @@ def build(name, version, folder):
     dist = importlib.metadata.distribution(name)
     if dist.version != version:
         sys.exit(f"{name}: this machine has {dist.version}, not {version}")
-    info = f"{dist.metadata['Name'].replace('-', '_')}-{version}.dist-info"
-    wheel = folder / f"{info[:-len('.dist-info')]}-py3-none-any.whl"
+    stem = f"{dist.metadata['Name'].replace('-', '_')}-{version}"
+    info = f"{stem}.dist-info"
+    wheel = folder / f"{stem}-py3-none-any.whl"
     record = []
     with zipfile.ZipFile(wheel, "w", zipfile.ZIP_DEFLATED) as archive:
         def add(path, data):

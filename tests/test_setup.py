@@ -24,11 +24,12 @@ def wait_for(log, words, seconds=120):
 def test_wizard_from_welcome_to_ready(tmp_path, display):
     setup = start(tmp_path, DISPLAY=display)
     code = re.findall(r"DLX-\w+", setup.stdout.readline())[0]
-    window = subprocess.run(["xdotool", "search", "--sync", "--name", "DalroLix Setup"], env=dict(os.environ, DISPLAY=display),
+    screen = dict(os.environ, DISPLAY=display)
+    window = subprocess.run(["xdotool", "search", "--sync", "--name", "DalroLix Setup"], env=screen,
                             capture_output=True, text=True, timeout=60).stdout.split()[0]
 
     def xdotool(*args):
-        subprocess.run(["xdotool", *args], env=dict(os.environ, DISPLAY=display), check=True)
+        subprocess.run(["xdotool", *args], env=screen, check=True)
         time.sleep(1)
 
     def primary():

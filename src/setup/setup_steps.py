@@ -51,6 +51,10 @@ def plugin():
     return answer(True, "The DalroLix plugin is added to Claude, set to keep itself up to date.")
 
 
+def signed_in_as(person):
+    return f"This PC is signed in as {person['name']} ({person['customer']})."
+
+
 def who():
     """(True, a sentence naming whom this PC is signed in as), or (False, why not and what to do)."""
     import credential
@@ -62,7 +66,7 @@ def who():
         return False, UNREACHABLE
     if not person:
         return False, "DalroLix no longer accepts this PC's sign-in. Run setup again and type a new code from Dalmeno."
-    return True, f"This PC is signed in as {person['name']} ({person['customer']})."
+    return True, signed_in_as(person)
 
 
 def whoami():
@@ -80,7 +84,7 @@ def redeem():
         return answer(False, UNREACHABLE)
     if not person:
         return answer(False, reason)
-    return answer(True, f"This PC is signed in as {person['name']} ({person['customer']}).")
+    return answer(True, signed_in_as(person))
 
 
 def check():
