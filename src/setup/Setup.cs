@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -15,7 +18,7 @@ namespace DalroLix
     {
         public bool Ok;
         public string Said = "";
-        public System.Collections.Generic.Dictionary<string, object> All = new System.Collections.Generic.Dictionary<string, object>();
+        public Dictionary<string, object> All = new Dictionary<string, object>();
 
         public string Get(string key)
         {
@@ -143,9 +146,9 @@ namespace DalroLix
             catch (Exception) { return false; }
         }
 
-        private static void CleanEnv(System.Diagnostics.ProcessStartInfo info)
+        private static void CleanEnv(ProcessStartInfo info)
         {
-            var remove = new System.Collections.Generic.List<string>();
+            var remove = new List<string>();
             foreach (string key in info.EnvironmentVariables.Keys)
             {
                 string upper = key.ToUpperInvariant();
@@ -162,7 +165,7 @@ namespace DalroLix
 
         public static int Run(string exe, string args, string input, bool forUv, int timeoutMs, out string output)
         {
-            var info = new System.Diagnostics.ProcessStartInfo(exe, args);
+            var info = new ProcessStartInfo(exe, args);
             info.UseShellExecute = false;
             info.CreateNoWindow = true;
             info.RedirectStandardOutput = true;
@@ -182,7 +185,7 @@ namespace DalroLix
                 info.EnvironmentVariables["UV_PYTHON_PREFERENCE"] = "only-managed";
             }
 
-            using (var process = System.Diagnostics.Process.Start(info))
+            using (var process = Process.Start(info))
             {
                 StringBuilder err = new StringBuilder();
                 process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (err) err.AppendLine(e.Data); };
@@ -226,7 +229,7 @@ namespace DalroLix
             string last = lines.Length > 0 ? lines[lines.Length - 1].Trim() : "";
             try
             {
-                var values = new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string, object>>(last);
+                var values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(last);
                 var result = new Result { All = values };
                 result.Ok = values.ContainsKey("ok") && (bool)values["ok"];
                 result.Said = result.Get("said");
@@ -287,7 +290,7 @@ namespace DalroLix
                 throw new Exception("the download did not match its checksum (" + hash.Substring(0, 12) + ")");
             }
             Directory.CreateDirectory(Path.GetDirectoryName(uv));
-            using (var zip = new System.IO.Compression.ZipArchive(new MemoryStream(archive)))
+            using (var zip = new ZipArchive(new MemoryStream(archive)))
             {
                 foreach (var entry in zip.Entries)
                 {
@@ -405,7 +408,7 @@ namespace DalroLix
             Font = text;
             try
             {
-                Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath);
+                Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
             }
             catch (Exception) { }
 
@@ -417,7 +420,7 @@ namespace DalroLix
             title.Font = new Font("Segoe UI Semibold", 15F);
             title.AutoSize = false;
             title.Dock = DockStyle.Fill;
-            title.Padding = new System.Windows.Forms.Padding(22, 0, 0, 0);
+            title.Padding = new Padding(22, 0, 0, 0);
             title.TextAlign = ContentAlignment.MiddleLeft;
             header.Controls.Add(title);
 
@@ -484,7 +487,7 @@ namespace DalroLix
             Show("adding", "What setup will add", "Install", "Cancel");
             needPython = !Work.PythonLooksReady();
             needPlugin = !Work.PluginInstalled();
-            var list = new System.Collections.Generic.List<string>();
+            var list = new List<string>();
             if (needPython)
             {
                 list.Add("•  A private copy of Python, for DalroLix's use only (about a 60 MB download). It is kept in its own folder and changes nothing else on this PC.");
@@ -698,7 +701,7 @@ namespace DalroLix
             {
                 try
                 {
-                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + Work.Log + "\"");
+                    Process.Start("explorer.exe", "/select,\"" + Work.Log + "\"");
                 }
                 catch (Exception) { }
                 return;
