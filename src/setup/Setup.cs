@@ -389,7 +389,7 @@ namespace DalroLix
         private Panel body = new Panel();
         private Button primary = new Button();
         private Button secondary = new Button();
-        private Font text = new Font("Segoe UI", 10F);
+        private Font font = new Font("Segoe UI", 10F);
         private string page = "";
         private Label[] marks = new Label[2];
         private bool needPython, needPlugin;
@@ -405,7 +405,7 @@ namespace DalroLix
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.White;
-            Font = text;
+            Font = font;
             try
             {
                 Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
@@ -608,7 +608,7 @@ namespace DalroLix
             {
                 if (signedIn)
                 {
-                    Done();
+                    Check();
                     return;
                 }
                 note.Text = "Type the code Dalmeno sent you.";
@@ -625,7 +625,7 @@ namespace DalroLix
                 {
                     if (redeem.Ok)
                     {
-                        Done();
+                        Check();
                         return;
                     }
                     note.ForeColor = Color.FromArgb(176, 0, 32);
@@ -638,7 +638,7 @@ namespace DalroLix
             }) { IsBackground = true }.Start();
         }
 
-        private void Done()
+        private void Check()
         {
             Show("checking", "Checking", null, null);
             Para("Checking everything works...", 0);
