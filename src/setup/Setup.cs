@@ -365,12 +365,11 @@ namespace DalroLix
         public static int Unattended()
         {
             Say("--- unattended run");
-            Result prepared = PreparePython();
-            if (!prepared.Ok)
+            if (!PreparePython().Ok)
             {
                 return 2;
             }
-            if (!Work.Step("plugin", Work.FindClaude()).Ok)
+            if (!Step("plugin", FindClaude()).Ok)
             {
                 return 4;
             }
@@ -517,7 +516,7 @@ namespace DalroLix
             Show("progress", "Setting up", "Next", null);
             primary.Enabled = false;
             string[] lines = { "Private copy of Python", "DalroLix plugin for Claude" };
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < lines.Length; i++)
             {
                 marks[i] = new Label();
                 marks[i].Location = new Point(0, i * 34);
